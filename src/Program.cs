@@ -14,7 +14,7 @@ namespace Kupec
     {
         #region Private Fields
 
-        static string ApiUrl = "https://api.binance.com";
+        static string ApiUrl = Environment.GetEnvironmentVariable("BINANCE_API_URL") ?? "https://api.binance.com";
         static string userAgent = "Mozilla/5.0 (Windows NT 6.1) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/41.0.2228.0 Safari/537.36";
 
         #endregion Private Fields

@@ -12,7 +12,7 @@ namespace Kupec
         /// <summary>
         /// Адрес сервера авторизации
         /// </summary>
-        static string url = "http://login.example/auth.php";
+        static string url = Environment.GetEnvironmentVariable("AUTH_SERVER_URL") ?? "http://login.example/auth.php";
 
         /// <summary>
         /// Проверка подлинности лицензионного ключа.
