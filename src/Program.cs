@@ -1054,13 +1054,8 @@ namespace Kupec
             [JsonProperty("clientOrderId")]
             public string ClientID { get; set; }
 
-            /// <summary>
-            /// orderId is read as an int here, while OpenOrders reads it as a long. An id above
-            /// Int32.MaxValue makes deserialization throw, and the order is then reported as failed
-            /// even though the exchange accepted it.
-            /// </summary>
             [JsonProperty("orderId")]
-            public int ID { get; set; }
+            public long ID { get; set; }
 
             [JsonProperty("transactTime")]
             public long Time { get; set; }
