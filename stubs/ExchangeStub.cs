@@ -1,7 +1,8 @@
 // Stand-in for the exchange's REST API, for the tests and the example: it is not the exchange.
 // It serves, on loopback, only the endpoints that Kupec.Binance calls, and computes every answer
 // from the state in market.json and the requests sent to it since it started. Errors are HTTP
-// 400/401 with {"code":N,"msg":"..."}, as the exchange sends them.
+// 400/401 with {"code":N,"msg":"..."}, as the exchange sends them. It also serves the licence
+// server stand-in (LicenceStub.cs) at /auth.php.
 // HTTP is parsed by hand over a TcpListener: Binance posts orders with no Content-Length, which
 // HttpListener refuses with 411.
 using System;
@@ -195,6 +196,9 @@ namespace ExchangeStub
                 .ToDictionary(g => g.Key, g => Uri.UnescapeDataString((g.Last().Length > 1 ? g.Last()[1] : "").Replace('+', ' ')));
             switch (call)
             {
+                case "POST /auth.php":
+                    status = 403;
+                    return LicenceStub.Refuse();
                 case "GET /api/v1/time":
                     return Json(new { serverTime = Now() });
                 case "GET /api/v1/ticker/allPrices":
