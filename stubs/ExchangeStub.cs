@@ -265,8 +265,8 @@ namespace ExchangeStub
                     Order o = a.OpenOrders.Find(x => x.Id == id && x.Symbol == p.Symbol);
                     if (o == null) throw new ApiError(400, -2011, "Unknown order sent.");
                     a.OpenOrders.Remove(o);
-                    string asset = o.Side == "BUY" ? p.QuoteAsset : p.BaseAsset;
-                    decimal amount = o.Side == "BUY" ? o.Price * o.Quantity : o.Quantity;
+                    string asset;
+                    decimal amount = Locks(p, o, out asset);
                     a.Locked[asset] = Get(a.Locked, asset) - amount;
                     a.Balances[asset] = Get(a.Balances, asset) + amount;
                     return OrderJson(o);
@@ -304,7 +304,7 @@ namespace ExchangeStub
                 order.Price = Dec(q, "price");
                 if (order.Price <= 0 || order.Price % p.TickSize != 0) throw Filter("PRICE_FILTER");
                 if (order.Price * qty < p.MinNotional) throw Filter("MIN_NOTIONAL");
-                decimal cost = side == "BUY" ? order.Price * qty : qty;
+                decimal cost = Locks(p, order, out pays);
                 Pay(a, pays, cost);
                 order.Id = Market.NextOrderId++;
                 a.Locked[pays] = Get(a.Locked, pays) + cost;
@@ -386,6 +386,13 @@ namespace ExchangeStub
         static object OrderJson(Order o)
         {
             return new { symbol = o.Symbol, orderId = o.Id, clientOrderId = "stub" + o.Id, price = Num(o.Price), origQty = Num(o.Quantity), type = o.Type, side = o.Side };
+        }
+
+        /// <summary>What a resting limit order holds: the quote asset for a BUY, the base asset for a SELL.</summary>
+        static decimal Locks(Pair p, Order o, out string asset)
+        {
+            asset = o.Side == "BUY" ? p.QuoteAsset : p.BaseAsset;
+            return o.Side == "BUY" ? o.Price * o.Quantity : o.Quantity;
         }
 
         static void Pay(Account a, string asset, decimal amount)
