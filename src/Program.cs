@@ -507,7 +507,7 @@ namespace Kupec
             // Quantity is always rounded down to a whole number of lot steps, so the order never
             // asks for more than was passed in. For example, quantity 1.2345 with astep 0.01 gives
             // Math.Floor(123.45) = 123, so 1.23.
-            double adaptedQty = astep * Math.Floor(quantity / astep); //astep - шаг лота
+            double adaptedQty = (double)((decimal)astep * Math.Floor((decimal)quantity / (decimal)astep)); //astep - шаг лота
             // The custom format keeps every significant digit and avoids exponent notation, so a
             // value like 1E-05 comes out as 0.00001. The comma replace covers cultures whose
             // decimal separator is a comma, because the query string needs a dot.
@@ -562,7 +562,7 @@ namespace Kupec
 
         public static bool SendOrderMarket(string symbol, string side, double quantity, double astep, out string msg) //выставление ордера по рынку
         {
-            double adaptedQty = astep * Math.Floor(quantity / astep); //astep - шаг лота
+            double adaptedQty = (double)((decimal)astep * Math.Floor((decimal)quantity / (decimal)astep)); //astep - шаг лота
             string Qty1 = adaptedQty.ToString("0." + new string('#', 339)).Replace(",", ".");
             string data = "symbol=" + symbol + "&side=" + side + "&type=MARKET&quantity=" + Qty1 + "&timestamp=" + GenerateTimeStamp();
             data += "&signature=" + GenerateSignature(Binance.Secret, data);
@@ -868,9 +868,9 @@ namespace Kupec
         /// </summary>
         public static string SendOrder(string symbol, string side, string type, double quantity, double price, double astep, double precision) //выставление ордера
         {
-            double adaptedQty = astep * Math.Floor(quantity / astep);
+            double adaptedQty = (double)((decimal)astep * Math.Floor((decimal)quantity / (decimal)astep));
             string Qty1 = adaptedQty.ToString("0." + new string('#', 339)).Replace(",", ".");
-            double adaptedPrice = precision * Math.Floor(price / precision);
+            double adaptedPrice = (double)((decimal)precision * Math.Floor((decimal)price / (decimal)precision));
             string Prc1 = adaptedPrice.ToString("0." + new string('#', 339)).Replace(",", ".");
             string data = "symbol=" + symbol + "&side=" + side + "&type=" + type + "&timeInForce=GTC&quantity=" + Qty1 + "&price=" + Prc1 + "&timestamp=" + GenerateTimeStamp();
             data += "&signature=" + GenerateSignature(Binance.Secret, data);

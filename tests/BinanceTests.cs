@@ -114,20 +114,23 @@ namespace Kupec.Tests
             Assert.True(Binance.SendOrder("ETHBTC", "BUY", "LIMIT", 1.0004, 0.0500004, 0.001, 0.000001, out msg), msg);
             long buyId = long.Parse(msg);
             Assert.True(buyId > int.MaxValue);
-            long sellId = long.Parse(Binance.SendOrder("ETHBTC", "SELL", "LIMIT", 2, 0.06, 0.001, 0.000001));
+            // Exact multiples of the step and tick stay whole: 2.001 ETH at 0.062507.
+            long sellId = long.Parse(Binance.SendOrder("ETHBTC", "SELL", "LIMIT", 2.001, 0.062507, 0.001, 0.000001));
 
             List<Binance.OpenOrders> orders;
             Assert.True(Binance.GetOpenOrders("ETHBTC", out msg, out orders));
             Assert.Equal(2, Binance.ordCount);
             Binance.OpenOrders buy = orders.Single(o => o.ID == buyId);
             Assert.Equal(new object[] { "BUY", 0.05, 1.0 }, new object[] { buy.Side, buy.Price, buy.Quantity });
+            Binance.OpenOrders sell = orders.Single(o => o.ID == sellId);
+            Assert.Equal(new[] { 0.062507, 2.001 }, new[] { sell.Price, sell.Quantity });
             Assert.True(Binance.GetAllOpenOrders(out msg, out orders));
             Assert.Equal(new[] { buyId, sellId }, orders.Select(o => o.ID));
 
             Dictionary<string, double> free, total;
             Assert.True(Binance.GetBalances(out msg, out free, out total));
             Assert.Equal(0.05, total["BTC"] - free["BTC"], 8);
-            Assert.Equal(2, total["ETH"] - free["ETH"], 8);
+            Assert.Equal(2.001, total["ETH"] - free["ETH"], 8);
 
             Assert.True(Binance.CancelOrder("ETHBTC", buyId.ToString(), out msg), msg);
             Assert.True(Binance.CancelOrder("ETHBTC", sellId.ToString(), out msg), msg);
