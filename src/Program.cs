@@ -116,6 +116,7 @@ namespace Kupec
                     StreamReader eStreamReader = new StreamReader(webEx.Response.GetResponseStream());
                     StringBuilder bdr = new StringBuilder();
                     bdr.Append(eStreamReader.ReadToEnd());
+                    eStreamReader.Close();
                     res = bdr.ToString();
                     HttpWebResponse errorResponse = (HttpWebResponse)webEx.Response;
                     return "ERROR: " + ((int)(errorResponse.StatusCode)).ToString() + " - " + errorResponse.StatusCode + " - " + res.ToString();
@@ -167,6 +168,7 @@ namespace Kupec
                     StreamReader eStreamReader = new StreamReader(webEx.Response.GetResponseStream());
                     StringBuilder bdr = new StringBuilder();
                     bdr.Append(eStreamReader.ReadToEnd());
+                    eStreamReader.Close();
                     res = bdr.ToString();
                     HttpWebResponse errorResponse = (HttpWebResponse)webEx.Response;
                     return "ERROR: " + ((int)(errorResponse.StatusCode)).ToString() + " - " + errorResponse.StatusCode + " - " + res.ToString();
