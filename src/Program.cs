@@ -42,11 +42,11 @@ namespace Kupec
         /// </summary>
         public static string GenerateSignature(string apiSecret, string message)
         {
-            byte[] key = Encoding.UTF8.GetBytes(message);
-            byte[] secret = Encoding.UTF8.GetBytes(apiSecret);
+            byte[] messageBytes = Encoding.UTF8.GetBytes(message);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(apiSecret);
 
-            HMACSHA256 cryptographer = new HMACSHA256(secret);
-            byte[] hash = cryptographer.ComputeHash(key);
+            HMACSHA256 cryptographer = new HMACSHA256(keyBytes);
+            byte[] hash = cryptographer.ComputeHash(messageBytes);
 
             return BitConverter.ToString(hash).Replace("-", "").ToLower();
         }
@@ -88,9 +88,9 @@ namespace Kupec
 
             try
             {
-                using (HttpWebResponse httpWebRespons = (HttpWebResponse)tRequest.GetResponse()) /// Получаем информацию с сайта
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)tRequest.GetResponse()) /// Получаем информацию с сайта
                 {
-                    StreamReader streamReader = new StreamReader(httpWebRespons.GetResponseStream()); //Поток для чтения информации с сайта
+                    StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()); //Поток для чтения информации с сайта
                     StringBuilder stringBuilder = new StringBuilder(); //Для записи информации в строку
 
                     try
@@ -103,7 +103,7 @@ namespace Kupec
                     }
 
                     res = stringBuilder.ToString(); //Записываем всю страницу в строку документ
-                    httpWebRespons.Close();
+                    httpWebResponse.Close();
                 }
             }
             catch (WebException webEx)
@@ -142,9 +142,9 @@ namespace Kupec
 
             try
             {
-                using (HttpWebResponse httpWebRespons = (HttpWebResponse)tRequest.GetResponse()) /// Получаем информацию с сайта
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)tRequest.GetResponse()) /// Получаем информацию с сайта
                 {
-                    StreamReader streamReader = new StreamReader(httpWebRespons.GetResponseStream()); //Поток для чтения информации с сайта
+                    StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()); //Поток для чтения информации с сайта
                     StringBuilder stringBuilder = new StringBuilder(); //Для записи информации в строку
 
                     try
@@ -157,7 +157,7 @@ namespace Kupec
                     }
 
                     res = stringBuilder.ToString(); //Записываем всю страницу в строку документ
-                    httpWebRespons.Close();
+                    httpWebResponse.Close();
                 }
             }
             catch (WebException webEx)
@@ -287,19 +287,19 @@ namespace Kupec
                         return false;
                     }
 
-                    Dictionary<string, double> test = new Dictionary<string, double>();
-                    Dictionary<string, double> test2 = new Dictionary<string, double>();
+                    Dictionary<string, double> free = new Dictionary<string, double>();
+                    Dictionary<string, double> total = new Dictionary<string, double>();
                     // Dictionary.Add throws on a duplicate asset. The catch then turns the whole
                     // result into a failure with "Нет балансов" instead of returning partial data.
                     // depo holds only free amounts; depo2 holds free plus locked.
                     for (int i = 0; i < info.Balance.Count; i++)
                     {
-                        test.Add(info.Balance[i].Symbol, info.Balance[i].Free);
-                        test2.Add(info.Balance[i].Symbol, info.Balance[i].Free + info.Balance[i].Locked);
+                        free.Add(info.Balance[i].Symbol, info.Balance[i].Free);
+                        total.Add(info.Balance[i].Symbol, info.Balance[i].Free + info.Balance[i].Locked);
                     }
 
-                    depo = test;
-                    depo2 = test2;
+                    depo = free;
+                    depo2 = total;
                     msg = res;
                     return true;
                 }
@@ -442,7 +442,7 @@ namespace Kupec
             {
                 Dictionary<string, string> pars = new Dictionary<string, string>();
                 Dictionary<string, string> bases = new Dictionary<string, string>();
-                Dictionary<string, double> pricission = new Dictionary<string, double>();
+                Dictionary<string, double> lotStep = new Dictionary<string, double>();
                 Dictionary<string, double> tick = new Dictionary<string, double>();
                 Dictionary<string, double> min1 = new Dictionary<string, double>();
                 Dictionary<string, double> minNot = new Dictionary<string, double>();
@@ -474,7 +474,7 @@ namespace Kupec
                             // into min.
                             if (exchangeInfo.Symbols[i].Filter[i2].Type == "LOT_SIZE")
                             {
-                                pricission.Add(exchangeInfo.Symbols[i].Symbol, exchangeInfo.Symbols[i].Filter[i2].Step);
+                                lotStep.Add(exchangeInfo.Symbols[i].Symbol, exchangeInfo.Symbols[i].Filter[i2].Step);
                                 min1.Add(exchangeInfo.Symbols[i].Symbol, exchangeInfo.Symbols[i].Filter[i2].Min);
                             }
                             if (exchangeInfo.Symbols[i].Filter[i2].Type == "PRICE_FILTER")
@@ -484,7 +484,7 @@ namespace Kupec
                         }
                     }
                     details = pars;
-                    precision = pricission;
+                    precision = lotStep;
                     price_precision = tick;
                     details2 = bases;
                     min = min1;
@@ -659,7 +659,7 @@ namespace Kupec
             }
             else //подключение есть
             {
-                Dictionary<string, double> details2 = new Dictionary<string, double>();
+                Dictionary<string, double> prices = new Dictionary<string, double>();
                 try
                 {
                     List<Symbols> details = JsonConvert.DeserializeObject<List<Symbols>>(res);
@@ -670,8 +670,8 @@ namespace Kupec
                     }
                     // Add throws on a duplicate symbol, and the catch then reports the whole call
                     // as a failure.
-                    for (int i = 0; i < details.Count; i++) details2.Add(details[i].Symbol, details[i].Price);
-                    qoutes = details2;
+                    for (int i = 0; i < details.Count; i++) prices.Add(details[i].Symbol, details[i].Price);
+                    qoutes = prices;
                     return true;
                 }
                 catch
