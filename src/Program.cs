@@ -108,8 +108,7 @@ namespace Kupec
             }
             catch (WebException webEx)
             {
-                WebExceptionStatus status = webEx.Status;
-                if (status == WebExceptionStatus.ProtocolError)
+                if (webEx.Status == WebExceptionStatus.ProtocolError)
                 {
                     // A ProtocolError carries a response whose body usually holds the exchange's
                     // error JSON. That body is read so callers can show it.
@@ -119,7 +118,7 @@ namespace Kupec
                     eStreamReader.Close();
                     res = bdr.ToString();
                     HttpWebResponse errorResponse = (HttpWebResponse)webEx.Response;
-                    return "ERROR: " + ((int)(errorResponse.StatusCode)).ToString() + " - " + errorResponse.StatusCode + " - " + res.ToString();
+                    return "ERROR: " + (int)errorResponse.StatusCode + " - " + errorResponse.StatusCode + " - " + res;
                 }
             }
             return res; //возвращаем строку с данными
@@ -162,8 +161,7 @@ namespace Kupec
             }
             catch (WebException webEx)
             {
-                WebExceptionStatus status = webEx.Status;
-                if (status == WebExceptionStatus.ProtocolError)
+                if (webEx.Status == WebExceptionStatus.ProtocolError)
                 {
                     StreamReader eStreamReader = new StreamReader(webEx.Response.GetResponseStream());
                     StringBuilder bdr = new StringBuilder();
@@ -171,7 +169,7 @@ namespace Kupec
                     eStreamReader.Close();
                     res = bdr.ToString();
                     HttpWebResponse errorResponse = (HttpWebResponse)webEx.Response;
-                    return "ERROR: " + ((int)(errorResponse.StatusCode)).ToString() + " - " + errorResponse.StatusCode + " - " + res.ToString();
+                    return "ERROR: " + (int)errorResponse.StatusCode + " - " + errorResponse.StatusCode + " - " + res;
                 }
             }
             return res; //возвращаем строку с данными
@@ -399,8 +397,7 @@ namespace Kupec
                     // Each candle is read as a double array. This works because Json.NET converts
                     // the exchange's numeric strings to doubles. Column order follows the
                     // exchange's kline layout.
-                    List<double[]> results = JsonConvert.DeserializeObject<List<double[]>>(res);
-                    candles = results;
+                    candles = JsonConvert.DeserializeObject<List<double[]>>(res);
                     msg = url + "\n" + res;
                     return true;
                 }
@@ -781,8 +778,7 @@ namespace Kupec
             {
                 try
                 {
-                    Wallet details = JsonConvert.DeserializeObject<Wallet>(res);
-                    msg = details;
+                    msg = JsonConvert.DeserializeObject<Wallet>(res);
                     return true;
                 }
                 catch
@@ -851,8 +847,7 @@ namespace Kupec
             {
                 try
                 {
-                    Quotes orders = JsonConvert.DeserializeObject<Quotes>(res);
-                    quote = orders;
+                    quote = JsonConvert.DeserializeObject<Quotes>(res);
                     return true;
                 }
                 catch
@@ -929,7 +924,6 @@ namespace Kupec
                 // Removing every ",[]" from the text lets a trailing empty level deserialize as
                 // List<double[]>. This is a plain text replace over the whole body.
                 res = res.Replace(",[]", ""); //если пустой элемент в конце то десериализация почему-то ломается
-                Dictionary<string, double> test = new Dictionary<string, double>();
                 try
                 {
                     LevelII details = JsonConvert.DeserializeObject<LevelII>(res);
